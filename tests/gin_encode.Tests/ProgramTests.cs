@@ -117,7 +117,8 @@ namespace gin_encode.Tests
                     signal += x[c, i] * (double)x[c, i];
                     noise += (x[c, i] - y[c, i]) * (double)(x[c, i] - y[c, i]);
                 }
-                Assert.True(10 * Math.Log10(signal / noise) > 40, $"channel {c}: {10 * Math.Log10(signal / noise):F1} dB");
+                double snr = 10 * Math.Log10(signal / noise);
+                Assert.True(snr > 40, $"channel {c}: {snr:F1} dB");
             }
         }
 
