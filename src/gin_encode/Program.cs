@@ -16,8 +16,7 @@ namespace gin_encode
             uint b1 = ((le >> 8) & 0xff);
             uint b2 = ((le >> 16) & 0xff);
             uint b3 = ((le >> 24) & 0xff);
-            uint be = b0 * 0x1000000 + b1 * 0x10000 + b2 * 0x100 + b3;
-            return be;
+            return b0 * 0x1000000 + b1 * 0x10000 + b2 * 0x100 + b3;
         }
 
         static void Main(string[] args) {
@@ -42,7 +41,7 @@ namespace gin_encode
                 Console.WriteLine("I need WAV file.");
                 return;
             }
-            marker = br.ReadUInt32(); marker = br.ReadUInt32(); marker = br.ReadUInt32();
+            br.ReadUInt32(); br.ReadUInt32(); br.ReadUInt32();
             marker = br.ReadUInt32();
             if (marker == 0x10) { // PCM fmt chunk
                 marker = br.ReadUInt16();
@@ -83,7 +82,7 @@ namespace gin_encode
             }
             int samples = br.ReadInt32() / channels / 2;
 
-            bw.Write(52993276997191);
+            bw.Write(0x303275736e47); // 'Gnsu20'
             if (rpm1 < rpm2) {
                 bw.Write(rpm1); bw.Write(rpm2);
             } else {
