@@ -139,106 +139,106 @@ namespace gin_encode
         }
 
         static void Encode() {
-            int[] prev = new int[4];
-            int[] se0 = new int[4] { 0x0, 0xf0, 0x1cc, 0x188 };
-            int[] se1 = new int[4] { 0x0, 0x0, -0xd0, -0xdc };
-            int opmin, opmax;
-            int qual;
-            int optmin, optmax;
+            int[] shifts = new int[4];
+            int[] coef0 = new int[4] { 0x0, 0xf0, 0x1cc, 0x188 };
+            int[] coef1 = new int[4] { 0x0, 0x0, -0xd0, -0xdc };
+            int row, shift;
+            int prediction;
+            int finerError, error;
             int i, j, k, l, m;
-            int opt;
-            int c1s, c2s, isum;
-            int besti = 0, bestj = 0;
+            int value;
+            int c, block, bestError;
+            int bestFilter = 0, bestRow = 0;
             bool retry;
-            int[,] ein = new int[8,32];
+            int[,] codes = new int[8,32];
             byte[] dest = new byte[0x4c];
-            int[] ein_work = new int[32];
+            int[] decoded = new int[32];
 
-            for (c1s = 0; c1s < channels; c1s++) {
-                for (c2s = 0; c2s < 1; c2s++) {
-                    isum = 0x40000000;
+            for (c = 0; c < channels; c++) {
+                for (block = 0; block < 1; block++) {
+                    bestError = 0x40000000;
                     for (m = 0; m < 1 << 2; m++) {
-                        opmax = 12;
-                        opt = Program.samples[c1s, c2s * 32 + 0] + 8;
-                        if (opt > 0x7fff) {
-                            opt = 0x7fff;
+                        shift = 12;
+                        value = Program.samples[c, block * 32 + 0] + 8;
+                        if (value > 0x7fff) {
+                            value = 0x7fff;
                         }
-                        opt = opt >> 4;
-                        opt = opt << 4;
-                        ein[m, 0] = opt;
-                        opt = Program.samples[c1s, c2s * 32 + 1] + 8;
-                        if (opt > 0x7fff) {
-                            opt = 0x7fff;
+                        value = value >> 4;
+                        value = value << 4;
+                        codes[m, 0] = value;
+                        value = Program.samples[c, block * 32 + 1] + 8;
+                        if (value > 0x7fff) {
+                            value = 0x7fff;
                         }
-                        opt = opt >> 4;
-                        opt = opt << 4;
-                        ein[m, 1] = opt;
-                        ein_work[0] = ein[m, 0];
-                        ein_work[1] = ein[m, 1];
+                        value = value >> 4;
+                        value = value << 4;
+                        codes[m, 1] = value;
+                        decoded[0] = codes[m, 0];
+                        decoded[1] = codes[m, 1];
                         do {
                             retry = false;
                             for (k = 2; k < 32; k++) {
-                                qual = ein_work[k - 1] * se0[m] + ein_work[k - 2] * se1[m];
-                                opt = ((1 << 19 - opmax) + (Program.samples[c1s, c2s * 32 + k] << 8) - qual) >> 20 - opmax;
-                                if (opt > 7 || opt < -8) {
-                                    if (opmax > 0) {
-                                        opmax--;
+                                prediction = decoded[k - 1] * coef0[m] + decoded[k - 2] * coef1[m];
+                                value = ((1 << 19 - shift) + (Program.samples[c, block * 32 + k] << 8) - prediction) >> 20 - shift;
+                                if (value > 7 || value < -8) {
+                                    if (shift > 0) {
+                                        shift--;
                                         retry = true;
                                         break;
                                     }
-                                    if (opt > 7) {
-                                        opt = 7;
+                                    if (value > 7) {
+                                        value = 7;
                                     }
-                                    else if (opt < -8) {
-                                        opt = -8;
+                                    else if (value < -8) {
+                                        value = -8;
                                     }
                                 }
-                                ein[m, k] = opt;
-                                ein_work[k] = qual + (opt << 20 - opmax) + 0x80 >> 8;
+                                codes[m, k] = value;
+                                decoded[k] = prediction + (value << 20 - shift) + 0x80 >> 8;
                             }
                         } while (retry);
-                        optmax = 0;
+                        error = 0;
                         for (l = 2; l < 32; l++) {
-                            optmax += Math.Abs(Program.samples[c1s, c2s * 32 + l] - ein_work[l]);
+                            error += Math.Abs(Program.samples[c, block * 32 + l] - decoded[l]);
                         }
-                        prev[m] = opmax;
-                        opmin = m;
-                        if (opmax < 12) {
-                            opmax++;
+                        shifts[m] = shift;
+                        row = m;
+                        if (shift < 12) {
+                            shift++;
                             for (j = 2; j < 32; j++) {
-                                qual = ein_work[j - 1] * se0[m] + ein_work[j - 2] * se1[m];
-                                opt = ((1 << 19 - opmax) + (Program.samples[c1s, c2s * 32 + j] << 8) - qual) >> 20 - opmax;
-                                if (opt > 7) {
-                                    opt = 7;
+                                prediction = decoded[j - 1] * coef0[m] + decoded[j - 2] * coef1[m];
+                                value = ((1 << 19 - shift) + (Program.samples[c, block * 32 + j] << 8) - prediction) >> 20 - shift;
+                                if (value > 7) {
+                                    value = 7;
                                 }
-                                else if (opt < -8) {
-                                    opt = -8;
+                                else if (value < -8) {
+                                    value = -8;
                                 }
-                                ein[m + 4, j] = opt;
-                                ein_work[j] = (qual + (opt << 20 - opmax) + 0x80) >> 8;
+                                codes[m + 4, j] = value;
+                                decoded[j] = (prediction + (value << 20 - shift) + 0x80) >> 8;
                             }
-                            optmin = 0;
+                            finerError = 0;
                             for (i = 2; i < 32; i++) {
-                                optmin += Math.Abs(Program.samples[c1s, c2s * 32 + i] - ein_work[i]);
+                                finerError += Math.Abs(Program.samples[c, block * 32 + i] - decoded[i]);
                             }
-                            if (optmin < optmax) {
-                                optmax = optmin;
-                                prev[m] = opmax;
-                                opmin = m + 4;
+                            if (finerError < error) {
+                                error = finerError;
+                                shifts[m] = shift;
+                                row = m + 4;
                             }
                         }
-                        if (optmax < isum) {
-                            isum = optmax;
-                            besti = m;
-                            bestj = opmin;
+                        if (error < bestError) {
+                            bestError = error;
+                            bestFilter = m;
+                            bestRow = row;
                         }
                     }
-                    dest[c2s * 4] = (byte)((ein[besti, 0] & 0xf0) + besti);
-                    dest[c2s * 4 + 1] = (byte)(ein[besti, 0] >> 8);
-                    dest[c2s * 4 + 2] = (byte)((ein[besti, 1] & 0xf0) + prev[besti]);
-                    dest[c2s * 4 + 3] = (byte)(ein[besti, 1] >> 8);
-                    for (opmin = 1; opmin < 16; opmin++) {
-                        dest[3 + opmin] = (byte)((ein[bestj, opmin * 2] << 4) + (ein[bestj, opmin * 2 + 1] & 0xf));
+                    dest[block * 4] = (byte)((codes[bestFilter, 0] & 0xf0) + bestFilter);
+                    dest[block * 4 + 1] = (byte)(codes[bestFilter, 0] >> 8);
+                    dest[block * 4 + 2] = (byte)((codes[bestFilter, 1] & 0xf0) + shifts[bestFilter]);
+                    dest[block * 4 + 3] = (byte)(codes[bestFilter, 1] >> 8);
+                    for (i = 1; i < 16; i++) {
+                        dest[3 + i] = (byte)((codes[bestRow, i * 2] << 4) + (codes[bestRow, i * 2 + 1] & 0xf));
                     }
                 }
                 fs.Write(dest, 0, 0x13);
