@@ -108,11 +108,11 @@ namespace gin_encode
                 bw.Write((int)(Math.Pow(((double)k) / elements, 0.6) * (samples - 1)));
             }
 
-            int isamp = samples / 32;
-            int istep = isamp / 8;
-            int lastinc = isamp - istep * 8 + 8;
+            int frames = samples / 32;
+            int groups = frames / 8;
+            int lastFrames = frames - groups * 8 + 8;
             int l;
-            for (l = 0; l < istep - 1; l++) {
+            for (l = 0; l < groups - 1; l++) {
                 for (int v = 0; v < 8; v++) {
                     for (int w = 0; w < 32; w++) {
                         for (int c = 0; c < channels; c++) {
@@ -122,7 +122,7 @@ namespace gin_encode
                     Encode();
                 }
             }
-            for (l = 0; l < lastinc; l++) {
+            for (l = 0; l < lastFrames; l++) {
                 for (int w = 0; w < 32; w++) {
                     for (int c = 0; c < channels; c++) {
                         Program.samples[c, w] = br.ReadInt16();
